@@ -119,6 +119,8 @@ namespace NFC_Demo_lib
                 // Read buffer is enlarged so bursts of replies are kept while the background loop
                 // catches up.
                 port.ReadBufferSize = 8192;
+                // ReadByte in the background loop returns at least this often, so the loop can be stopped.
+                port.ReadTimeout = READ_TIMEOUT;
                 port.Open();
 
                 return 0;
@@ -221,9 +223,8 @@ namespace NFC_Demo_lib
                             }
                             Array.Copy(inReply, 5, outData, 0, outLen);
                         }
-                        // Success is decided from current_reply, the last frame stored by the
-                        // background loop, not from inReply.
-                        if (current_reply[0] == STX)
+                        // Success is decided from inReply's start byte.
+                        if (inReply[0] == STX)
                             return 0;
                         else
                         {
@@ -418,8 +419,8 @@ namespace NFC_Demo_lib
                             }
                             Console.WriteLine("outBuffer[4]= {0},{1},current_cmd= {2},time:{3}", RevBuffer[0], RevBuffer[4],current_cmd, DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss-ffff"));
 
-                            // current_reply is shared with get_out_data and the reply table; each
-                            // new frame overwrites it.
+                            // current_reply holds the latest frame; each new frame overwrites it,
+                            // so the reply table keeps a copy of it.
                             Array.Copy(RevBuffer, 0, current_reply, 0, revLen);
                             current_reply_len = revLen;
                             //将回复数据保存到指令结果表中
@@ -428,14 +429,12 @@ namespace NFC_Demo_lib
                                 //增加数据
                                 if (!dictionary_cmd_rev.ContainsKey(RevBuffer[4]))
                                 {
-                                    CmdReply cmdReply = new CmdReply(true, current_reply, revLen);
+                                    CmdReply cmdReply = new CmdReply(true, current_reply.Take(revLen).ToArray(), revLen);
                                     dictionary_cmd_rev.Add(RevBuffer[4], cmdReply);
                                 }
                                 else//修改数据
                                 {
-                                    // Every table entry holds the same current_reply array, so a
-                                    // later frame changes the bytes seen through earlier entries.
-                                    dictionary_cmd_rev[RevBuffer[4]].Reply = current_reply;
+                                    dictionary_cmd_rev[RevBuffer[4]].Reply = current_reply.Take(revLen).ToArray();
                                     dictionary_cmd_rev[RevBuffer[4]].Reply_len = revLen;
                                     dictionary_cmd_rev[RevBuffer[4]].Flag = true;
                                 }
