@@ -219,6 +219,7 @@ public class ReaderModuleTests : IClassFixture<ReaderModuleTests.Link>, IDisposa
         finally
         {
             socat.Kill();
+            Directory.Delete(dir, true);
         }
     }
 }
