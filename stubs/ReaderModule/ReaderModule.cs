@@ -17,7 +17,7 @@ while ((b = line.ReadByte()) >= 0)
     frame.Add((byte)b);
     if (frame.Count < 6 || frame.Count < (frame[2] << 8 | frame[3]) + 6)
         continue;
-    var reply = module.Answer(frame[1], frame[4], frame.Skip(5).Take(frame.Count - 6).ToArray());
+    var reply = module.Answer(frame[4], frame.Skip(5).Take(frame.Count - 6).ToArray());
     line.Write(reply, 0, reply.Length);
     line.Flush();
     frame.Clear();
@@ -34,7 +34,7 @@ class Module
     const byte CTRL_BUZ_LED = 0x0A;
     // error statuses of an 0xE0 reply
     const byte ERR_CMD = 0x01, ERR_PARAM = 0x02, ERR_AUTH = 0x03, ERR_BALANCE = 0x04;
-    public const string Version = "1.0";
+    const string Version = "1.0";
     static readonly byte[] Uid = { 0x8A, 0x3C, 0x52, 0x19 };
     static readonly byte[] Ats = { 0x05, 0x78, 0x80, 0x70, 0x02 };
     static readonly byte[] Ack = { };
@@ -61,7 +61,7 @@ class Module
 
     // The reply frame to one request: [STX, addr, len hi, len lo, cmd, result, XOR], or
     // [STX_ERR, addr, 0, 1, cmd, status, XOR].
-    public byte[] Answer(byte to, byte cmd, byte[] payload)
+    public byte[] Answer(byte cmd, byte[] payload)
     {
         // every payload but CTRL_BUZ_LED's starts with the warning-tone byte
         var p = cmd == CTRL_BUZ_LED ? payload : payload.Skip(1).ToArray();
