@@ -196,9 +196,8 @@ namespace NFC_Demo_lib
                 {
                     intLen = inReply[2];
                     // Reply length is a big-endian 16-bit count at bytes 2 and 3 plus 6 bytes of
-                    // framing; the +6 binds to byte 3 before the OR, so byte 3 = 0x10 with byte 2
-                    // = 0 gives 0x16 = 22.
-                    intLen = (intLen << 8) | (inReply[3] + 6);
+                    // framing.
+                    intLen = ((intLen << 8) | inReply[3]) + 6;
                     if (intLen < 6)
                     {
                         return ERR_ACK;
@@ -282,8 +281,7 @@ namespace NFC_Demo_lib
             
  
    
-            // Only sends; the reply is collected by the background read thread, so outData and
-            // outLen are left untouched here.
+            // Sends; the reply is collected by the background read thread and parsed below.
             if (this.port.IsOpen == true)
             {
               
@@ -291,6 +289,8 @@ namespace NFC_Demo_lib
                 // Records the command just sent before writing, for the background loop's console
                 // trace.
                 current_cmd = cmd;
+                // The background loop sets current_reply_len again once the reply is in current_reply.
+                current_reply_len = 0;
 
                 this.port.Write(outBuffer, 0, 6 + inLen);
             }
@@ -318,8 +318,24 @@ namespace NFC_Demo_lib
                     }
             }
  
-
-            
+            // Waits up to RevTimeout for the reply and parses it into outData and outLen.
+            if (ret == 0)
+            {
+                isTimeout = false;
+                System.Timers.Timer timer = new System.Timers.Timer(RevTimeout);
+                timer.AutoReset = false;
+                timer.Elapsed += Timer_Elapsed;
+                timer.Start();
+                while ((current_reply_len == 0) && !isTimeout)
+                {
+                    Thread.Sleep(1);
+                }
+                timer.Dispose();
+                if (current_reply_len == 0)
+                    ret = ERR_TIMEOUT;
+                else
+                    ret = get_out_data(current_reply, current_reply_len, outData, out outLen);
+            }
             return ret;
         }
         #endregion
@@ -332,7 +348,7 @@ namespace NFC_Demo_lib
             // Nearly every command starts its payload with the warning_tone byte (1 turns buzzer
             // and LED on, 0 off).
             byte[] inData = new byte[1] { warning_tone };
-            // revLen is never set from a reply here, so the copy uses 0 bytes.
+            // revLen is the reply's payload length, copied into version.
             int ret = optFunction(GET_FW_VERSION, dev_id, inData, inData.Length, revBuffer, out revLen,callBack);
 
             versionLen = 0;
@@ -394,9 +410,9 @@ namespace NFC_Demo_lib
                             if (outIndex >= 4)
                             {
                                 revLen = RevBuffer[2];
-                                // Same length rule as get_out_data: byte 2 high, byte 3 plus 6
-                                // low, giving the full frame size including header and checksum.
-                                revLen = (revLen << 8) | (RevBuffer[3] + 6);
+                                // Same length rule as get_out_data: the count at bytes 2 and 3 plus
+                                // 6, giving the full frame size including header and checksum.
+                                revLen = ((revLen << 8) | RevBuffer[3]) + 6;
                             }
                         }
 
@@ -404,7 +420,7 @@ namespace NFC_Demo_lib
                         // frame is discarded and collection restarts.
                         if (revLen >= 2048)
                         {
-                            revLen = 2047;
+                            revLen = 0;
                             outIndex = 0;
                         }
 

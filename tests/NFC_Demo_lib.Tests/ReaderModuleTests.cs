@@ -48,11 +48,12 @@ public class ReaderModuleTests : IClassFixture<ReaderModuleTests.Link>, IDisposa
         api.factory_setting(0, null);
     }
 
-    // Sends a command and returns get_out_data on the reply the background thread stores for it.
+    // Sends a command and returns what it returns, which is get_out_data on the reply the
+    // background thread stores for it; data is that reply's payload.
     static int Reply(Api api, byte cmd, Func<Api.CallbackDelegate, int> send, out byte[] data)
     {
         Api.dictionary_cmd_rev.Remove(cmd);
-        Assert.Equal(0, send(null));
+        int sent = send(null);
         var waited = Stopwatch.StartNew();
         CmdReply reply;
         while (!Api.dictionary_cmd_rev.TryGetValue(cmd, out reply))
@@ -62,9 +63,9 @@ public class ReaderModuleTests : IClassFixture<ReaderModuleTests.Link>, IDisposa
         }
         var outData = new byte[256];
         int outLen;
-        int ret = api.get_out_data(reply.Reply, reply.Reply_len, outData, out outLen);
+        Assert.Equal(sent, api.get_out_data(reply.Reply, reply.Reply_len, outData, out outLen));
         data = outData.Take(outLen).ToArray();
-        return ret;
+        return sent;
     }
 
     int Reply(byte cmd, Func<Api.CallbackDelegate, int> send, out byte[] data) => Reply(api, cmd, send, out data);
@@ -82,13 +83,16 @@ public class ReaderModuleTests : IClassFixture<ReaderModuleTests.Link>, IDisposa
     public void ReaderSettings()
     {
         byte[] data;
-        byte addr;
-        int len;
-        Assert.Equal(0, Reply(Api.GET_FW_VERSION, cb => api.GetVersion(0, new byte[16], out len, cb), out data));
+        byte addr = 0;
+        int len = 0;
+        var version = new byte[16];
+        Assert.Equal(0, Reply(Api.GET_FW_VERSION, cb => api.GetVersion(0, version, out len, cb), out data));
         Assert.Equal("1.0", Encoding.ASCII.GetString(data));
+        Assert.Equal("1.0", Encoding.ASCII.GetString(version, 0, len));
         Assert.Equal(0, Reply(Api.SET_DEV_ADDR, cb => api.set_dev_addr(0, 5, cb)));
         Assert.Equal(0, Reply(Api.GET_DEV_ADDR, cb => api.get_dev_addr(5, out addr, cb), out data));
         Assert.Equal(new byte[] { 5 }, data);
+        Assert.Equal(5, addr);
         Assert.Equal(0, Reply(Api.SET_WORK_MODE, cb => api.set_work_mode(5, new byte[] { 2, 7 }, cb)));
         Assert.Equal(0, Reply(Api.GET_WORK_MODE, cb => api.get_work_mode(5, new byte[8], out len, cb), out data));
         Assert.Equal(new byte[] { 2, 7 }, data);
@@ -199,6 +203,8 @@ public class ReaderModuleTests : IClassFixture<ReaderModuleTests.Link>, IDisposa
                 Thread.Sleep(10);
             var noisy = new Api();
             Assert.Equal(0, noisy.openPort(dir + "/a", 115200, 8, Parity.None, StopBits.One));
+            // a command that gets no reply times out
+            Assert.Equal(-1, noisy.GetVersion(0, new byte[16], out len, null));
             var reader = new Thread(noisy.backend_upload_data_handle) { IsBackground = true };
             noisy.start_backend_read_thread(reader, null);
             using (var other = new FileStream(dir + "/b", FileMode.Open))
