@@ -20,11 +20,12 @@ class Program
         var reader = new Thread(api.backend_upload_data_handle) { IsBackground = true };
         api.start_backend_read_thread(reader, Console.Write);
 
+        var data = new byte[16];
         int len;
-        api.GetVersion(0, new byte[16], out len, Console.Write);
-        PrintReply(api, Api.GET_FW_VERSION, "GetVersion");
-        api.get_card_uid(0, 0, 0, new byte[16], out len, Console.Write);
-        PrintReply(api, Api.GET_CARD_UID, "get_card_uid");
+        ret = api.GetVersion(0, data, out len, Console.Write);
+        Console.WriteLine("GetVersion: {0} {1}", ret, BitConverter.ToString(data, 0, len));
+        ret = api.get_card_uid(0, 0, 0, data, out len, Console.Write);
+        Console.WriteLine("get_card_uid: {0} {1}", ret, BitConverter.ToString(data, 0, len));
 
         if (args.Length > 1)
         {
@@ -36,21 +37,5 @@ class Program
         api.stop_backend_read_thread(reader);
         api.closePort();
         return 0;
-    }
-
-    // Waits for the command's reply in the reply table and prints what get_out_data makes of it.
-    static void PrintReply(Api api, byte cmd, string name)
-    {
-        CmdReply reply = null;
-        for (int i = 0; i < 200 && !Api.dictionary_cmd_rev.TryGetValue(cmd, out reply); i++)
-            Thread.Sleep(10);
-        if (reply == null)
-        {
-            Console.WriteLine("{0}: no reply", name);
-            return;
-        }
-        var data = new byte[256];
-        int ret = api.get_out_data(reply.Reply, reply.Reply_len, data, out int len);
-        Console.WriteLine("{0}: {1} {2}", name, ret, BitConverter.ToString(data, 0, len));
     }
 }
