@@ -194,10 +194,9 @@ namespace NFC_Demo_lib
                 // reply is rejected as ERR_FORMAT.
                 if (btXorDat == inReply[intLen - 1])
                 {
-                    intLen = inReply[2];
                     // Reply length is a big-endian 16-bit count at bytes 2 and 3 plus 6 bytes of
                     // framing.
-                    intLen = ((intLen << 8) | inReply[3]) + 6;
+                    intLen = ((inReply[2] << 8) | inReply[3]) + 6;
                     if (intLen < 6)
                     {
                         return ERR_ACK;
@@ -409,10 +408,9 @@ namespace NFC_Demo_lib
                         {
                             if (outIndex >= 4)
                             {
-                                revLen = RevBuffer[2];
                                 // Same length rule as get_out_data: the count at bytes 2 and 3 plus
                                 // 6, giving the full frame size including header and checksum.
-                                revLen = ((revLen << 8) | RevBuffer[3]) + 6;
+                                revLen = ((RevBuffer[2] << 8) | RevBuffer[3]) + 6;
                             }
                         }
 
@@ -527,8 +525,7 @@ namespace NFC_Demo_lib
             byte[] inData = new byte[1] { warning_tone};
             byte[] outData = new byte[1];
             int revLen;
-            int ret = 0;
-            ret = optFunction(GET_DEV_ADDR, dev_id, inData, 1,outData, out revLen, callBack);
+            int ret = optFunction(GET_DEV_ADDR, dev_id, inData, 1,outData, out revLen, callBack);
 
             if (ret == 0)
             {
@@ -549,20 +546,16 @@ namespace NFC_Demo_lib
 
             byte[] revDat = new byte[100];
             int revLen;
-            int ret = 0;
-            ret = optFunction(SET_DEV_ADDR, dev_id, inData, inData.Length, revDat, out revLen, callBack);
-            return ret;
+            return optFunction(SET_DEV_ADDR, dev_id, inData, inData.Length, revDat, out revLen, callBack);
         }
         #endregion
 
         #region 获取读写设备工作模式
         public int get_work_mode(byte dev_id, byte[] mode_param, out int param_len, CallbackDelegate callBack)
         {
-            int ret = 0;
             List<byte> inList = new List<byte>();
             inList.Add( warning_tone);
-            ret = optFunction(GET_WORK_MODE, dev_id, inList.ToArray(), inList.Count, mode_param, out param_len, callBack);
-            return ret;
+            return optFunction(GET_WORK_MODE, dev_id, inList.ToArray(), inList.Count, mode_param, out param_len, callBack);
         }
         #endregion
 
@@ -576,8 +569,7 @@ namespace NFC_Demo_lib
             int outLen;
 
             byte[] revDat = new byte[5];
-            int ret = optFunction(SET_RW_KEY, dev_id, inList.ToArray(), inList.Count, revDat, out outLen, callBack);
-            return ret;
+            return optFunction(SET_RW_KEY, dev_id, inList.ToArray(), inList.Count, revDat, out outLen, callBack);
         }
         #endregion
 
@@ -591,8 +583,7 @@ namespace NFC_Demo_lib
             int outLen;
 
             byte[] revDat = new byte[5];
-            int ret = optFunction(SET_ORIG_KEY, dev_id, inList.ToArray(), inList.Count, revDat, out outLen, callBack);
-            return ret;
+            return optFunction(SET_ORIG_KEY, dev_id, inList.ToArray(), inList.Count, revDat, out outLen, callBack);
         }
         #endregion
 
@@ -606,9 +597,7 @@ namespace NFC_Demo_lib
             int outLen;
 
             byte[] revDat = new byte[5];
-            int ret = optFunction(SET_USER_DATA, dev_id, inList.ToArray(), inList.Count, revDat, out outLen, callBack);
-
-            return ret;
+            return optFunction(SET_USER_DATA, dev_id, inList.ToArray(), inList.Count, revDat, out outLen, callBack);
         }
         #endregion
 
@@ -671,8 +660,7 @@ namespace NFC_Demo_lib
             inList.Add(search_mode);
             inList.Add(auth_mode);
             inList.Add(data_addr);
-            int ret = optFunction(READ_M1_DATA, dev_id, inList.ToArray(), inList.Count, cardData, out data_len, callBack);
-            return ret;
+            return optFunction(READ_M1_DATA, dev_id, inList.ToArray(), inList.Count, cardData, out data_len, callBack);
         }
         public int write_m1_data(byte dev_id, byte search_mode, byte auth_mode, byte data_addr, byte[] write_data,CallbackDelegate callBack)
         {
@@ -746,8 +734,7 @@ namespace NFC_Demo_lib
             inList.Add(ucRates);
             int outLen;
             byte[] outData = new byte[5];
-            int ret = optFunction(SET_UR_BAUDRATE, addr, inList.ToArray(), inList.Count, outData, out outLen, callBack);
-            return ret;
+            return optFunction(SET_UR_BAUDRATE, addr, inList.ToArray(), inList.Count, outData, out outLen, callBack);
         }
         public int read_ultralight(byte dev_id, byte page_addr,  CallbackDelegate callBack)
         {
