@@ -392,7 +392,7 @@ namespace NFC_Demo_lib
                         {
                             // Bytes before a start byte (STX or STX_ERR) are dropped, so the loop
                             // resynchronises on the next frame start after noise.
-                            if (((byte)ch != STX) && ((byte)ch != STX_ERR) && (outIndex == 0))
+                            if ((ch != STX) && (ch != STX_ERR) && (outIndex == 0))
                             {
                                 outIndex = 0;
                                 revLen = 0;
@@ -464,7 +464,7 @@ namespace NFC_Demo_lib
                                         message += string.Format("{0:X2} ", RevBuffer[i]);
                                     }
                                     message += "\r\n";
-                                    callBack?.Invoke(message);
+                                    callBack(message);
                                 }
                             }
 
