@@ -177,12 +177,12 @@ namespace NFC_Demo_lib
 
         #region 解析返回数据
 
-        public int get_out_data(byte[] inReply, int intLen, byte[] outData, out int outLen)
+        public int get_out_data(byte[] inReply, int inLen, byte[] outData, out int outLen)
         {
             outLen = 0;
-            // Checksum covers bytes 0 to intLen-2, the same span serial_optFunction covers when it
+            // Checksum covers bytes 0 to inLen-2, the same span serial_optFunction covers when it
             // builds a frame.
-            byte btXorDat = makeXor(inReply, 0, intLen - 1);
+            byte btXorDat = makeXor(inReply, 0, inLen - 1);
 
             if (inReply[0] != STX && inReply[0] != STX_ERR)
             {
@@ -192,18 +192,18 @@ namespace NFC_Demo_lib
             {
                 // The XOR of every byte before the last must equal the last byte; otherwise the
                 // reply is rejected as ERR_FORMAT.
-                if (btXorDat == inReply[intLen - 1])
+                if (btXorDat == inReply[inLen - 1])
                 {
                     // Reply length is a big-endian 16-bit count at bytes 2 and 3 plus 6 bytes of
                     // framing.
-                    intLen = ((inReply[2] << 8) | inReply[3]) + 6;
-                    if (intLen < 6)
+                    inLen = ((inReply[2] << 8) | inReply[3]) + 6;
+                    if (inLen < 6)
                     {
                         return ERR_ACK;
                     }
                     else
                     {
-                        outLen = intLen - 6;
+                        outLen = inLen - 6;
                         // Payload starts at byte 5, so the declared payload must fit inside the
                         // received buffer.
                         if (5 + outLen > inReply.Length)
